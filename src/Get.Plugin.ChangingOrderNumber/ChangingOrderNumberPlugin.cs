@@ -50,7 +50,7 @@ namespace Get.Plugin.ChangingOrderNumber
                 PluginContext.Log.Info($@"==================={GetElementValueFromXml(_cashServerConfigFile, "CurrentOrderNumber")}========================");
 
                 string localPath = Assembly.GetExecutingAssembly().Location;
-                string fileReboots = Path.GetDirectoryName(localPath) + "\\FrontRestarter.exe";
+                string fileReboots = Path.Combine(Path.GetDirectoryName(localPath), "FrontRestarter.exe");
 
                 if (File.Exists(fileReboots))
                 {

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading;
 using System.Xml.Linq;
 using Resto.Front.Api;
 using Xunit;
@@ -50,6 +51,28 @@ namespace Get.Plugin.ChangingOrderNumber.Tests
                 Assert.Equal("12", CurrentOrderNumber());
                 Assert.Contains("[INFO] ===================12===", _console.ToString());
                 Assert.Contains("[WARNING] ChangingOrderNumberPlugin: Приложение для перезагрузки iikoFront отсутствует", _console.ToString());
+            }
+        }
+
+        [Fact]
+        public void ClosingSession_WithRestarter_AnnouncesRestart()
+        {
+            string restarter = Path.Combine(Path.GetDirectoryName(typeof(ChangingOrderNumberPlugin).Assembly.Location), "FrontRestarter.exe");
+            File.WriteAllText(restarter, "");
+            try
+            {
+                using (new ChangingOrderNumberPlugin())
+                {
+                    CloseCafeSession();
+
+                    Assert.True(SpinWait.SpinUntil(
+                        () => _console.ToString().Contains("[NOTIFICATION] ChangingOrderNumberPlugin: Через 60 секунд iikoFront выполнит автоматическую перезагрузку."),
+                        TimeSpan.FromSeconds(10)));
+                }
+            }
+            finally
+            {
+                File.Delete(restarter);
             }
         }
 
