@@ -10,7 +10,6 @@ using System.Xml.Linq;
 using Resto.Front.Api;
 using Resto.Front.Api.Attributes;
 using Resto.Front.Api.Data.Orders;
-using Diag = System.Diagnostics;
 using Get.Plugin.ChangingOrderNumber.Properties;
 
 namespace Get.Plugin.ChangingOrderNumber
@@ -20,7 +19,7 @@ namespace Get.Plugin.ChangingOrderNumber
     {
         private readonly IDisposable _subscriptions;
         private static readonly string _cashServerDirectory =
-            System.IO.Directory.GetParent(Path.GetDirectoryName(PluginContext.Integration.GetConfigsDirectoryPath()))?.FullName;
+            Directory.GetParent(Path.GetDirectoryName(PluginContext.Integration.GetConfigsDirectoryPath()))?.FullName;
         private static readonly string _cashServerConfigFile =
             Directory.GetFiles(_cashServerDirectory).FirstOrDefault(i => i.Contains("CashServerInfo.xml"));
         private static string _orderNumber = Settings.Default.OrderNumber;
@@ -62,7 +61,7 @@ namespace Get.Plugin.ChangingOrderNumber
                             $"ChangingOrderNumberPlugin",
                             TimeSpan.FromSeconds(30));
                         await Task.Delay(timeToRebootInMinutes);
-                        Diag.Process.Start(fileReboots);
+                        Process.Start(fileReboots);
                     });
                 }
                 else
