@@ -49,19 +49,19 @@ namespace Get.Plugin.ChangingOrderNumber
                 PluginContext.Log.Info($@"==================={GetElementValueFromXml(_cashServerConfigFile, "CurrentOrderNumber")}========================");
 
                 string localPath = Assembly.GetExecutingAssembly().Location;
-                string fileReboots = Path.Combine(Path.GetDirectoryName(localPath), "FrontRestarter.exe");
+                string frontRestarterPath = Path.Combine(Path.GetDirectoryName(localPath), "FrontRestarter.exe");
 
-                if (File.Exists(fileReboots))
+                if (File.Exists(frontRestarterPath))
                 {
                     Task.Run(async () =>
                     {
-                        int timeToRebootInMinutes = Settings.Default.TimeToRebootInMinutes * 60000;
+                        int timeToRebootInMilliseconds = Settings.Default.TimeToRebootInMinutes * 60000;
                         PluginContext.Operations.AddNotificationMessage(
-                            $"Через {timeToRebootInMinutes / 1000} секунд iikoFront выполнит автоматическую перезагрузку.",
+                            $"Через {timeToRebootInMilliseconds / 1000} секунд iikoFront выполнит автоматическую перезагрузку.",
                             $"ChangingOrderNumberPlugin",
                             TimeSpan.FromSeconds(30));
-                        await Task.Delay(timeToRebootInMinutes);
-                        Process.Start(fileReboots);
+                        await Task.Delay(timeToRebootInMilliseconds);
+                        Process.Start(frontRestarterPath);
                     });
                 }
                 else
